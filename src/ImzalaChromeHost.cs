@@ -52,11 +52,11 @@ internal static class ImzalaChromeHost
     /// <summary>IMZALA_CHROME_PIPE, chrome-kopru.pipe dosyasi veya kullanici adinin SHA-256 ozetinden turetilen ad.</summary>
     private static string VarsayilanPipeAdi()
     {
-        string env = Environment.GetEnvironmentVariable("IMZALA_CHROME_PIPE");
+        string env = Environment.GetEnvironmentVariable("IMZALA_CHROME_PIPE")?.Trim();
         if (!string.IsNullOrWhiteSpace(env))
         {
-            // A full "\\.\pipe\" path is reduced to the bare name the pipe client expects; other
-            // values are used trimmed.
+            // The value is used trimmed; a full "\\.\pipe\" path is reduced to the bare name the
+            // pipe client expects.
             if (!env.StartsWith(@"\\.\pipe\", StringComparison.OrdinalIgnoreCase))
                 return env.Trim();
             return env.Substring(@"\\.\pipe\".Length);
@@ -191,7 +191,10 @@ internal static class ImzalaChromeHost
             // The pipe is opened before any frame is read from stdin, so nothing from the browser
             // is lost or sent ahead of the greeting; only the greeting goes out before the relay
             // threads start.
-            using (var pipe = new NamedPipeClientStream(".", pipeAdi, PipeDirection.InOut, PipeOptions.Asynchronous))
+            // CurrentUserOnly: a pipe that another user created under this name is refused before
+            // the token is sent.
+            using (var pipe = new NamedPipeClientStream(".", pipeAdi, PipeDirection.InOut,
+                PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly))
             {
                 try
                 {
@@ -257,7 +260,17 @@ internal static class ImzalaChromeHost
         }
         catch (Exception)
         {
-            return 0;
+            // Any other failure (no access, another user's pipe, an I/O error) is reported to the
+            // browser as a status frame and an error exit.
+            try
+            {
+                CerceveYaz(stdout, stdoutKilit, Encoding.UTF8.GetBytes("{\"tur\":\"durum\",\"bagli\":false,"
+                    + "\"kod\":\"KOPRU_HATASI\",\"mesaj\":\"imzala Masaustu ile baglantida hata olustu.\"}"));
+            }
+            catch
+            {
+            }
+            return 1;
         }
 
         return 0;
