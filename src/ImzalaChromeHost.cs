@@ -82,10 +82,10 @@ internal static class ImzalaChromeHost
         string user = (Environment.UserName ?? "kullanici").ToLowerInvariant();
         using (SHA256 sha = SHA256.Create())
         {
-            byte[] hi = sha.ComputeHash(Encoding.UTF8.GetBytes(user));
+            byte[] ozet = sha.ComputeHash(Encoding.UTF8.GetBytes(user));
             var sb = new StringBuilder(16);
             for (int i = 0; i < 8; i++)
-                sb.Append(hi[i].ToString("x2"));
+                sb.Append(ozet[i].ToString("x2"));
             return "imzala-chrome-" + sb.ToString();
         }
     }
