@@ -58,7 +58,7 @@ internal static class ImzalaChromeHost
             // The value is used trimmed; a full "\\.\pipe\" path is reduced to the bare name the
             // pipe client expects.
             if (!env.StartsWith(@"\\.\pipe\", StringComparison.OrdinalIgnoreCase))
-                return env.Trim();
+                return env;
             return env.Substring(@"\\.\pipe\".Length);
         }
 
